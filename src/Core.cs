@@ -132,16 +132,16 @@ namespace SetupCreatorLib
                 if (Directory.Exists("temp2"))
                 {
                     AddLog("Copy ExternalLibs\\7zS2.sfx to temp2\\7zS2.sfx", LogSeverity.Info);
-                    File.Copy("ExternalLibs\\7zS2.sfx", "temp2\\7zS2.sfx");
+                    File.Copy(Path.Combine("ExternalLibs", "7zS2.sfx"), Path.Combine("temp2", "7zS2.sfx"));
 
                     AddLog("Copy ExternalLibs\\config.txt to temp2\\config.txt", LogSeverity.Info);
-                    File.Copy("ExternalLibs\\config.txt", @"temp2\config.txt");
+                    File.Copy(Path.Combine("ExternalLibs", "config.txt"), Path.Combine("temp2", "config.txt"));
 
                     AddLog("Generate autoextractible setup", LogSeverity.Info);
 
-                    // Null writes to the current directory. Any trailing backslashes are trimmed
+                    // Null writes to the current directory. Any trailing separators are trimmed
                     // and exactly one is added, so "C:\out" and "C:\out\\" both become "C:\out\".
-                    outputFolder = outputFolder == null ? string.Empty : outputFolder.TrimEnd('\\') + "\\";
+                    outputFolder = outputFolder == null ? string.Empty : outputFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     string outputFile = string.Format(@"{1}ProVConnectDeviceAgentSetup{0}.exe", finalName, outputFolder);
                     // File.Create overwrites an earlier installer with the same tag suffix.
@@ -149,9 +149,9 @@ namespace SetupCreatorLib
                     {
                         // Order matters: the SFX stub comes first, then its config text, then the
                         // archive appended byte for byte to form the executable.
-                        foreach (string part in new[] { @"temp2\7zS2.sfx", @"temp2\config.txt", @"temp2\Installer.7z" })
+                        foreach (string part in new[] { "7zS2.sfx", "config.txt", "Installer.7z" })
                         {
-                            using (FileStream input = File.OpenRead(part))
+                            using (FileStream input = File.OpenRead(Path.Combine("temp2", part)))
                             {
                                 input.CopyTo(output);
                             }
@@ -198,9 +198,9 @@ namespace SetupCreatorLib
                 string setupName = fInfoSetup.Name;
 
                 AddLog("Zip content of temp1 to Installer.zip", LogSeverity.Info);
-                var procStartInfo = new ProcessStartInfo(@"ExternalLibs\7z.exe")
+                var procStartInfo = new ProcessStartInfo(Path.Combine("ExternalLibs", "7z.exe"))
                 {
-                    Arguments = string.Format(@"a -t7z temp2\Installer.7z ""temp1\{0}"" temp1\setup.bat temp1\Wanpulse.config", setupName)
+                    Arguments = string.Format(@"a -t7z temp2{1}Installer.7z ""temp1{1}{0}"" temp1{1}setup.bat temp1{1}Wanpulse.config", setupName, Path.DirectorySeparatorChar)
                 };
 
                 // The certificate name is added only when a path was given, matching the copy made
@@ -208,7 +208,7 @@ namespace SetupCreatorLib
                 if(!string.IsNullOrEmpty(certifPath)){
                     FileInfo fInfoCertif = new FileInfo(certifPath);
                     string certifName = fInfoCertif.Name;
-                    procStartInfo.Arguments += string.Format(" \"temp1\\{0}\"", certifName);
+                    procStartInfo.Arguments += string.Format(" \"temp1{1}{0}\"", certifName, Path.DirectorySeparatorChar);
                 }
 
                 Process proc = new Process();
@@ -219,7 +219,7 @@ namespace SetupCreatorLib
                 // whether the archive exists afterward.
                 proc.WaitForExit();
 
-                if (!File.Exists(@"temp2\Installer.7z"))
+                if (!File.Exists(Path.Combine("temp2", "Installer.7z")))
                 {
                     error = true;
                     AddLog("The zip file was not created", LogSeverity.Error);
@@ -254,29 +254,29 @@ namespace SetupCreatorLib
                 string setupName = fInfoSetup.Name;
                 string certifName = string.Empty;
                 AddLog("Copy " + setupPath + "to temp1\\" + setupName, LogSeverity.Info);
-                File.Copy(setupPath, @"temp1\" + setupName);
+                File.Copy(setupPath, Path.Combine("temp1", setupName));
 
                 AddLog(@"Copy ExternalLibs\setup.bat to temp1\setup.bat", LogSeverity.Info);
-                File.Copy(@"ExternalLibs\setup.bat", @"temp1\setup.bat");
+                File.Copy(Path.Combine("ExternalLibs", "setup.bat"), Path.Combine("temp1", "setup.bat"));
 
                 if (!string.IsNullOrEmpty(certifPath))
                 {
                     FileInfo fInfoCertif = new FileInfo(certifPath);
                     certifName = fInfoCertif.Name;
-                    File.Copy(certifPath, @"temp1\" + certifName);
+                    File.Copy(certifPath, Path.Combine("temp1", certifName));
                     AddLog("Copy " + certifPath + "to temp1\\" + certifName, LogSeverity.Info);
                 }
                 
                 AddLog(@"Copy Wanpulse2.config to temp1\Wanpulse.config", LogSeverity.Info);
                 // Requires UpdateConfigFile to have written the filled config first. If it is
                 // missing, this copy throws and the step reports failure.
-                File.Copy(@"Wanpulse2.config", @"temp1\Wanpulse.config");
+                File.Copy(@"Wanpulse2.config", Path.Combine("temp1", "Wanpulse.config"));
 
                 AddLog("Update setup.bat with correct setup name", LogSeverity.Info);
                 // Substitutes the real file names into the batch script. Without a certificate,
                 // {certifName} becomes an empty string.
-                string setupBatContent = File.ReadAllText(@"temp1\setup.bat").Replace("{setupName}", setupName).Replace("{certifName}", certifName);
-                File.WriteAllText(@"temp1\setup.bat", setupBatContent);
+                string setupBatContent = File.ReadAllText(Path.Combine("temp1", "setup.bat")).Replace("{setupName}", setupName).Replace("{certifName}", certifName);
+                File.WriteAllText(Path.Combine("temp1", "setup.bat"), setupBatContent);
             }
             catch (Exception ex)
             {
