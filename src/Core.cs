@@ -139,9 +139,9 @@ namespace SetupCreatorLib
 
                     AddLog("Generate autoextractible setup", LogSeverity.Info);
 
-                    // Null writes to the current directory. Any trailing separators are trimmed
+                    // Null or empty writes to the current directory. Any trailing separators are trimmed
                     // and exactly one is added, so "C:\out" and "C:\out\\" both become "C:\out\".
-                    outputFolder = outputFolder == null ? string.Empty : outputFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                    outputFolder = string.IsNullOrEmpty(outputFolder) ? string.Empty : outputFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
                     string outputFile = string.Format(@"{1}ProVConnectDeviceAgentSetup{0}.exe", finalName, outputFolder);
                     // File.Create overwrites an earlier installer with the same tag suffix.
@@ -211,13 +211,15 @@ namespace SetupCreatorLib
                     procStartInfo.Arguments += string.Format(" \"temp1{1}{0}\"", certifName, Path.DirectorySeparatorChar);
                 }
 
-                Process proc = new Process();
-                proc.StartInfo = procStartInfo;
-                proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                proc.Start();
-                // Blocks until 7z.exe exits. Its exit code is not read; success is judged only by
-                // whether the archive exists afterward.
-                proc.WaitForExit();
+                using (Process proc = new Process())
+                {
+                    proc.StartInfo = procStartInfo;
+                    proc.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    proc.Start();
+                    // Blocks until 7z.exe exits. Its exit code is not read; success is judged only by
+                    // whether the archive exists afterward.
+                    proc.WaitForExit();
+                }
 
                 if (!File.Exists(Path.Combine("temp2", "Installer.7z")))
                 {

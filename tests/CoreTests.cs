@@ -96,6 +96,13 @@ namespace SetupCreatorLib.Tests
             Assert.DoesNotContain("{", config);
         }
 
+        [Fact]
+        public void CreateSetupWithAnEmptyOutputFolderWritesToTheCurrentDirectory()
+        {
+            Assert.False(CreateSetup(null, null, null, ""));
+            Assert.True(File.Exists("ProVConnectDeviceAgentSetup.exe"));
+        }
+
         [Theory]
         [InlineData("template")]
         [InlineData("setup")]
